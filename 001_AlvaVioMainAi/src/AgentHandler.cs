@@ -53,7 +53,7 @@ class AgentHandler
         m_agentManager.GetAllUserSessions();
     }
 
-    public (List<(string Name, string Description)> functions, List<(McpServerInfo ServerInfo, List<(string Name, string Description)> Tools)> tools )GetToolsList()
+    public (List<(string Name, string Description)> functions, List<(McpServerInfo Server, List<(string Name, string Description)> Tools)> tools )GetToolsList()
     {
         return m_agentManager.GetToolsList();
     }

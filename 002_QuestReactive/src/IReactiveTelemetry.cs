@@ -4,10 +4,8 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 
-using Quest.Reactive.Model;
 
 using Newtonsoft.Json;
-using Quest.Reactive.Json;
 using System.Net.NetworkInformation;
 using System.Linq;
 

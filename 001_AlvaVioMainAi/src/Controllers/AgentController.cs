@@ -229,7 +229,7 @@ public class AgentController : ControllerBase
                 .ListModelsAsync(projectId, HttpContext.RequestAborted);
             // Embedding models cannot serve chat; attempting to do so fails downstream.
             FoundryModelItem[] items = models
-                .Where(m => m.Protocol != ModelProtocol.Embedding)
+                .Where(m => m.Protocol != ModelProtocol.Unsupported)
                 .Select(m => new FoundryModelItem(m.DeploymentName, m.ModelName, m.ModelVersion, m.Publisher, m.Format, m.Protocol))
                 .ToArray();
             return Ok(items);
@@ -446,7 +446,7 @@ public class AgentController : ControllerBase
             .ToArray();
 
         LlmClientConfiguration? connectionInfo = result.Connection;
-        SavedConnection? connection = connectionInfo is not null && connectionInfo.ProviderType == AiChatProviderType.OpenAI
+        SavedConnection? connection = connectionInfo is not null && connectionInfo.ProviderType == AiChatProviderType.AzureAiFoundry
             ? new SavedConnection(
                 connectionInfo.ProviderType,
                 connectionInfo.AuthMode,

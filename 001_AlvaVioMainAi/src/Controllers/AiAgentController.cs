@@ -4,7 +4,6 @@ using System.Threading.Channels;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Options;
 using AlvaVio.Ai;
-using AlvaVio.Ai.LlmAgent;
 
 namespace AlvaVio.Main.Ai.Controllers;
 

@@ -623,8 +623,8 @@ public class AiAgentManager
 		get
 		{
 			var config = m_clientConfiguration ?? m_connection?.Configuration;
-			// When no configuration exists the provider counts as QUEST.
-			return (config?.ProviderType ?? AiChatProviderType.QUEST) == AiChatProviderType.QUEST;
+			// When no configuration exists the provider counts as QuestHosted.
+			return (config?.ProviderType ?? AiChatProviderType.QuestHosted) == AiChatProviderType.QuestHosted;
 		}
 	}
 

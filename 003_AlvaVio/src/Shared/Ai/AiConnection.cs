@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -132,11 +133,11 @@ namespace AlvaVio.Shared.Ai
             IsSignedIn = true;
         }
 
-        public async Task<AiSignInResult> SignInAsync(bool interactive, CancellationToken cancellationToken)
+        public async Task<AiSignInResult> SignInAsync(bool interactive, CancellationToken cancellationToken = default)
         {
             try
             {
-                if (Configuration.ProviderType == AiChatProviderType.OpenCode)
+                if (Configuration.ProviderType == AiChatProviderType.QuestHosted)
                 {
                     return new AiSignInResult { Status = AiSignInStatus.ManagedByHost };
                 }

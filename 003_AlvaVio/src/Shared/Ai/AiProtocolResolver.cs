@@ -22,7 +22,7 @@ internal static class AiProtocolResolver
         {
             return publisher.Contains("anthropic", StringComparison.OrdinalIgnoreCase)
                 ? ModelProtocol.Anthropic
-                : ModelProtocol.OpenAiChat;
+                : ModelProtocol.OpenAI;
         }
 
         // Without a publisher, only a "claude" prefix decides; every other name stays unresolved
@@ -60,8 +60,8 @@ internal static class AiProtocolResolver
         }
 
         return await OpenAiDeploymentExistsAsync(connection, deploymentName, cancellationToken)
-            ? ModelProtocol.OpenAiChat
-            : ModelProtocol.Unknown;
+            ? ModelProtocol.OpenAI
+            : ModelProtocol.Unsupported;
     }
 
     /// <summary>

@@ -71,7 +71,7 @@ public static class ReactiveTool
 			if (s_telemetry is null) return;
 
 			// Queued items get up to 10 seconds to be sent before the instance is closed.
-			s_telemetry.DeactivateTransmitQueue(SendRemainingItems: true, TimeSpan.FromSeconds(10));
+			s_telemetry.DeactivateTransmitQueue(waitForFlush: true, TimeSpan.FromSeconds(10));
 			s_telemetry.Close(s_productToken);
 			s_telemetry = null;
 			// Clearing the flag lets the next AddEntry initialise again from the cached config.
@@ -90,7 +90,7 @@ public static class ReactiveTool
 			{
 				// An existing instance is flushed and closed so the next Init picks up the new
 				// product token and values.
-				s_telemetry.DeactivateTransmitQueue(SendRemainingItems: true, TimeSpan.FromSeconds(5));
+				s_telemetry.DeactivateTransmitQueue(waitForFlush: true, TimeSpan.FromSeconds(5));
 				s_telemetry.Close(s_productToken);
 				s_telemetry = null;
 			}

@@ -1,0 +1,152 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+
+namespace AlvaVio.Tests;
+
+/// <summary>
+/// Starts a built program of the solution (the service, or the stand-in) as a process on a free
+/// loopback port, with HOME pointed at a temporary folder, and stops it on dispose.
+/// </summary>
+public sealed class ServiceProcess : IDisposable
+{
+    public const string ApiKey = "test-key";
+
+    private readonly Process m_process;
+    private readonly System.Text.StringBuilder m_output = new();
+
+    public string Url { get; }
+    public HttpClient Client { get; }
+    public string Home { get; }
+
+    private ServiceProcess(string project, string[] args, string healthPath, IDictionary<string, string>? environment, string? url)
+    {
+        Url = url ?? $"http://127.0.0.1:{FreePort()}";
+        Home = Directory.CreateTempSubdirectory("alvavio-home-").FullName;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(BuiltDll(project));
+        start.ArgumentList.Add(Url);
+        foreach (string arg in args)
+        {
+            start.ArgumentList.Add(arg);
+        }
+        start.Environment["HOME"] = Home;
+        start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+        {
+            start.Environment[name] = value;
+        }
+        m_process = Process.Start(start)!;
+        m_process.OutputDataReceived += (_, e) => { lock (m_output) m_output.AppendLine(e.Data); };
+        m_process.ErrorDataReceived += (_, e) => { lock (m_output) m_output.AppendLine(e.Data); };
+        m_process.BeginOutputReadLine();
+        m_process.BeginErrorReadLine();
+
+        Client = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(120) };
+        Client.DefaultRequestHeaders.Add("X-Api-Key", ApiKey);
+        WaitUntilServing(healthPath);
+    }
+
+    /// <summary>Starts the HTTP service with the test API key.</summary>
+    public static ServiceProcess StartService(IDictionary<string, string>? environment = null) =>
+        new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, null);
+
+    public string Output
+    {
+        get { lock (m_output) return m_output.ToString(); }
+    }
+
+    public async Task<JsonElement> PostAsync(string path, object? body, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        using HttpResponseMessage response = await Client.PostAsJsonAsync(path, body);
+        return await ReadAsync(response, expected);
+    }
+
+    public async Task<JsonElement> GetAsync(string path, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        using HttpResponseMessage response = await Client.GetAsync(path);
+        return await ReadAsync(response, expected);
+    }
+
+    public static async Task<JsonElement> ReadAsync(HttpResponseMessage response, HttpStatusCode expected)
+    {
+        string text = await response.Content.ReadAsStringAsync();
+        Assert.True(expected == response.StatusCode, $"{response.RequestMessage?.RequestUri}: expected {expected}, got {response.StatusCode}: {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    /// <summary>The path of a built program of the solution, in the configuration the tests were built in.</summary>
+    public static string BuiltDll(string project)
+    {
+        string testDir = AppContext.BaseDirectory;
+        string configuration = new DirectoryInfo(testDir).Parent!.Name;
+        return Path.Combine(RepoRoot, Path.GetDirectoryName(project)!, "bin", configuration, "net10.0", Path.GetFileName(project) + ".dll");
+    }
+
+    public static string RepoRoot
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "AlvaVio.sln")))
+            {
+                dir = dir.Parent!;
+            }
+            return dir.FullName;
+        }
+    }
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private void WaitUntilServing(string healthPath)
+    {
+        var watch = Stopwatch.StartNew();
+        using var probe = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        while (watch.Elapsed < TimeSpan.FromSeconds(60))
+        {
+            if (m_process.HasExited)
+            {
+                throw new InvalidOperationException("The process exited: " + Output);
+            }
+            try
+            {
+                if (probe.GetAsync(Url + healthPath).Result.IsSuccessStatusCode)
+                {
+                    return;
+                }
+            }
+            catch (AggregateException)
+            {
+            }
+            Thread.Sleep(200);
+        }
+        throw new TimeoutException("Not serving after 60 s: " + Output);
+    }
+
+    /// <summary>Stops the process with SIGTERM, as a service manager does, and waits for it.</summary>
+    public void Stop()
+    {
+        if (!m_process.HasExited)
+        {
+            Process.Start("kill", ["-TERM", m_process.Id.ToString()])!.WaitForExit();
+            if (!m_process.WaitForExit(30000))
+            {
+                m_process.Kill(true);
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        Client.Dispose();
+        m_process.Dispose();
+    }
+}
