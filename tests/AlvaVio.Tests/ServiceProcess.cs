@@ -53,6 +53,31 @@ public sealed class ServiceProcess : IDisposable
     public static ServiceProcess StartService(IDictionary<string, string>? environment = null) =>
         new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, null);
 
+    /// <summary>Starts the stand-in of stubs/StandIn.</summary>
+    public static ServiceProcess StartStandIn() =>
+        new("stubs/StandIn/StandIn", Array.Empty<string>(), "/standin/requests", null, null);
+
+    /// <summary>The requests the stand-in received, as it records them.</summary>
+    public async Task<JsonElement[]> RequestsAsync(string pathPrefix) =>
+        (await GetAsync("/standin/requests")).EnumerateArray()
+            .Where(r => r.GetProperty("path").GetString()!.StartsWith(pathPrefix, StringComparison.Ordinal)).ToArray();
+
+    /// <summary>Asks a question through POST process and answers the reply's parsed result.</summary>
+    public async Task<JsonElement> AskAsync(string question)
+    {
+        JsonElement reply = await PostAsync("/api/agent/process", new { requestPayload = question });
+        return JsonDocument.Parse(reply.GetProperty("result").GetString()!).RootElement.Clone();
+    }
+
+    /// <summary>Asks a question through POST process-stream and answers the data lines' payloads.</summary>
+    public async Task<string[]> AskStreamAsync(string question)
+    {
+        using HttpResponseMessage response = await Client.PostAsJsonAsync("/api/agent/process-stream", new { requestPayload = question });
+        string text = await response.Content.ReadAsStringAsync();
+        Assert.Equal("text/event-stream", response.Content.Headers.ContentType?.MediaType);
+        return text.Split("\n\n", StringSplitOptions.RemoveEmptyEntries).Select(e => e.Substring("data: ".Length)).ToArray();
+    }
+
     public string Output
     {
         get { lock (m_output) return m_output.ToString(); }
