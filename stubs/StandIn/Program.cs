@@ -8,6 +8,7 @@ string url = args.Length > 0 ? args[0] : "http://127.0.0.1:5100";
 var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls(url);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+HostRoutes.AddMcp(builder.Services);
 var app = builder.Build();
 var data = StandInData.Load(Path.Combine(AppContext.BaseDirectory, "standin.json"));
 var requests = new List<JsonObject>();
@@ -48,6 +49,7 @@ app.MapGet("/standin/requests", () =>
 });
 
 ChatRoutes.Map(app, data);
+HostRoutes.Map(app);
 
 Console.WriteLine($"Stand-in listening on {url}");
 app.Run();
