@@ -3,6 +3,11 @@ namespace Quest.Reactive
     public class Configuration
     {
         public bool GenUserHashWithMachineId { get; set; } = false;
+
+        /// <summary>
+        /// Address of the events server that the transmit queue sends its batches to.
+        /// </summary>
+        public string EventsUrl { get; set; } = "https://events-api.example/events";
     }
 
     public static class ConfigurationExtensions

@@ -329,7 +329,7 @@ namespace Quest.Reactive
                     batchEventsJson = JsonConvert.SerializeObject(eventList);
 					// The product token goes in the x-product-token header. Each attempt resends
 					// the same serialized batch.
-					var serviceCall = new RetryHelper<string>(()=> PerformPUTRequest("https://events-api.example/events", productToken.ToString(), batchEventsJson), 5,250);
+					var serviceCall = new RetryHelper<string>(()=> PerformPUTRequest((configuration ?? new Configuration()).EventsUrl, productToken.ToString(), batchEventsJson), 5,250);
 
                     // HttpStatusCode.OK.ToString() is "OK", so lowercasing makes this match. Any
                     // other status returned without an exception, such as "BadRequest", is only

@@ -50,6 +50,7 @@ app.MapGet("/standin/requests", () =>
 
 ChatRoutes.Map(app, data);
 HostRoutes.Map(app);
+EventRoutes.Map(app);
 
 Console.WriteLine($"Stand-in listening on {url}");
 app.Run();

@@ -21,12 +21,15 @@ public sealed class ServiceProcess : IDisposable
     public HttpClient Client { get; }
     public string Home { get; }
 
-    private ServiceProcess(string project, string[] args, string healthPath, IDictionary<string, string>? environment, string? url)
+    public ServiceProcess(string project, string[] args, string healthPath, IDictionary<string, string>? environment, string? url, string? home = null)
     {
         Url = url ?? $"http://127.0.0.1:{FreePort()}";
-        Home = Directory.CreateTempSubdirectory("alvavio-home-").FullName;
+        Home = home ?? Directory.CreateTempSubdirectory("alvavio-home-").FullName;
+        // The local application data folder must exist, else .NET answers "" for it and the
+        // telemetry queue is written under the working folder.
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(BuiltDll(project));
+        start.ArgumentList.Add(project.EndsWith(".dll") ? project : BuiltDll(project));
         start.ArgumentList.Add(Url);
         foreach (string arg in args)
         {
@@ -50,12 +53,23 @@ public sealed class ServiceProcess : IDisposable
     }
 
     /// <summary>Starts the HTTP service with the test API key.</summary>
-    public static ServiceProcess StartService(IDictionary<string, string>? environment = null) =>
-        new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, null);
+    public static ServiceProcess StartService(IDictionary<string, string>? environment = null, string? home = null) =>
+        new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, null, home);
 
     /// <summary>Starts the stand-in of stubs/StandIn.</summary>
     public static ServiceProcess StartStandIn() =>
         new("stubs/StandIn/StandIn", Array.Empty<string>(), "/standin/requests", null, null);
+
+    /// <summary>The telemetry queue file of a product under a local application data folder.</summary>
+    public static string QueueFile(string localAppData, Guid product) =>
+        Path.Combine(localAppData, "Quest Software/Reactive.Telemetry", "Serialization", product.ToString(), "serializedTransmitQueue.json");
+
+    /// <summary>The events the stand-in received for a product, from its recorded PUT /events batches.</summary>
+    public async Task<List<JsonElement[]>> EventBatchesAsync(Guid product) =>
+        (await RequestsAsync("/events"))
+            .Where(r => r.GetProperty("headers").GetProperty("x-product-token").GetString() == product.ToString())
+            .Select(r => JsonDocument.Parse(r.GetProperty("body").GetString()!).RootElement.EnumerateArray().Select(e => e.Clone()).ToArray())
+            .ToList();
 
     /// <summary>The requests the stand-in received, as it records them.</summary>
     public async Task<JsonElement[]> RequestsAsync(string pathPrefix) =>

@@ -11,13 +11,13 @@ public sealed class StandInFixture : IDisposable
         new { providerType = "AzureAiFoundry", authMode = "ApiKey", endpoint = StandIn.Url + "/", apiKey = apiKey ?? FoundryKey };
 
     /// <summary>Starts the service with AWS_ENDPOINT_URL_BEDROCK_RUNTIME pointing at the stand-in.</summary>
-    public ServiceProcess StartService(IDictionary<string, string>? environment = null)
+    public ServiceProcess StartService(IDictionary<string, string>? environment = null, string? home = null)
     {
         var all = new Dictionary<string, string>(environment ?? new Dictionary<string, string>())
         {
             ["AWS_ENDPOINT_URL_BEDROCK_RUNTIME"] = StandIn.Url
         };
-        return ServiceProcess.StartService(all);
+        return ServiceProcess.StartService(all, home);
     }
 
     public void Dispose() => StandIn.Dispose();
