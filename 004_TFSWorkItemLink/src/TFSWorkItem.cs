@@ -94,7 +94,7 @@ namespace TFSWorkItemLink
                 // string, which callers treat as not installed.
                 if (GACUtil.AssemblyCache.IsAssemblyInGAC(assemblyName, out strAssName, out assVersion))
                 {
-                    return strAssName;
+                    return assVersion;
                 }
                 else
                 {
@@ -673,6 +673,7 @@ namespace TFSWorkItemLink
             catch (Exception e)
             {
                 lastError = e.Message;
+                success = false;
             }
             // connectionURI and urlInitialized are set only on this path.
             if (success)
