@@ -1,12 +1,22 @@
 // Stand-in for the services that the AI service talks to and that cannot be had here (see
-// ChatRoutes.cs). Started as: dotnet run --project stubs/StandIn -- http://127.0.0.1:5100
+// ChatRoutes.cs, HostRoutes.cs, EventRoutes.cs and AzureRoutes.cs). Started as:
+//   dotnet run --project stubs/StandIn -- http://127.0.0.1:5100 [https://127.0.0.1:443]
+// The listen URLs are its arguments; an https URL serves the certificate of STANDIN_TLS_CERT and
+// STANDIN_TLS_KEY (PEM files, made by stubs/tls-setup.sh).
 // It records each request it receives (method, path, headers, body), readable at GET /standin/requests.
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using StandIn;
 
-string url = args.Length > 0 ? args[0] : "http://127.0.0.1:5100";
+string[] urls = args.Length > 0 ? args : new[] { "http://127.0.0.1:5100" };
+string url = string.Join(", ", urls);
 var builder = WebApplication.CreateBuilder();
-builder.WebHost.UseUrls(url);
+builder.WebHost.UseUrls(urls);
+if (Environment.GetEnvironmentVariable("STANDIN_TLS_CERT") is { Length: > 0 } certificate)
+{
+    var serverCertificate = X509Certificate2.CreateFromPemFile(certificate, Environment.GetEnvironmentVariable("STANDIN_TLS_KEY"));
+    builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = serverCertificate));
+}
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 HostRoutes.AddMcp(builder.Services);
 var app = builder.Build();
@@ -51,6 +61,7 @@ app.MapGet("/standin/requests", () =>
 ChatRoutes.Map(app, data);
 HostRoutes.Map(app);
 EventRoutes.Map(app);
+AzureRoutes.Map(app, data);
 
 Console.WriteLine($"Stand-in listening on {url}");
 app.Run();

@@ -1,5 +1,7 @@
 // The stand-in's data (standin.json): the Foundry resource's API key and its deployments, each
-// with the protocol it speaks (openai, anthropic, or embedding, which answers no chat).
+// with the protocol it speaks (openai, anthropic, or embedding, which answers no chat); the Entra
+// app registration it knows and the Azure subscriptions, resources and projects; and the bearer
+// tokens it has issued.
 using System.Text.Json.Nodes;
 
 namespace StandIn;
@@ -7,6 +9,7 @@ namespace StandIn;
 public sealed class StandInData
 {
     private readonly JsonObject m_json;
+    private readonly HashSet<string> m_tokens = new();
 
     private StandInData(JsonObject json) => m_json = json;
 
@@ -15,10 +18,35 @@ public sealed class StandInData
     public JsonObject? Deployment(string name) =>
         m_json["deployments"]!.AsArray().FirstOrDefault(d => (string?)d!["name"] == name)?.AsObject();
 
-    /// <summary>Whether the request carries the resource's API key in api-key or x-api-key.</summary>
+    public JsonObject Entra => m_json["entra"]!.AsObject();
+
+    public IEnumerable<JsonObject> Subscriptions => m_json["subscriptions"]!.AsArray().Select(s => s!.AsObject());
+
+    public IEnumerable<JsonObject> Deployments => m_json["deployments"]!.AsArray().Select(d => d!.AsObject());
+
+    /// <summary>Whether the request carries the resource's API key in api-key or x-api-key, or a bearer token this stand-in issued.</summary>
     public bool Authorized(HttpRequest request)
     {
         string key = (string)m_json["apiKey"]!;
-        return request.Headers["api-key"] == key || request.Headers["x-api-key"] == key;
+        return request.Headers["api-key"] == key || request.Headers["x-api-key"] == key || HasIssuedToken(request);
+    }
+
+    public string IssueToken()
+    {
+        string token = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        lock (m_tokens)
+        {
+            m_tokens.Add(token);
+        }
+        return token;
+    }
+
+    public bool HasIssuedToken(HttpRequest request)
+    {
+        string header = request.Headers.Authorization.ToString();
+        lock (m_tokens)
+        {
+            return header.StartsWith("Bearer ", StringComparison.Ordinal) && m_tokens.Contains(header["Bearer ".Length..]);
+        }
     }
 }

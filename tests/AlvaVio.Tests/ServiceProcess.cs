@@ -57,8 +57,8 @@ public sealed class ServiceProcess : IDisposable
         new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, null, home);
 
     /// <summary>Starts the stand-in of stubs/StandIn.</summary>
-    public static ServiceProcess StartStandIn() =>
-        new("stubs/StandIn/StandIn", Array.Empty<string>(), "/standin/requests", null, null);
+    public static ServiceProcess StartStandIn(IDictionary<string, string> environment) =>
+        new("stubs/StandIn/StandIn", new[] { "https://127.0.0.1:443" }, "/standin/requests", environment, null);
 
     /// <summary>The telemetry queue file of a product under a local application data folder.</summary>
     public static string QueueFile(string localAppData, Guid product) =>

@@ -5,7 +5,22 @@ public sealed class StandInFixture : IDisposable
 {
     public const string FoundryKey = "standin-foundry-key";
 
-    public ServiceProcess StandIn { get; } = ServiceProcess.StartStandIn();
+    public StandInFixture()
+    {
+        // The Azure stand-ins are reached over TLS on 127.0.0.1:443 under Azure's host names.
+        var setup = System.Diagnostics.Process.Start("bash", [Path.Combine(ServiceProcess.RepoRoot, "stubs", "tls-setup.sh"), TlsFolder])!;
+        setup.WaitForExit();
+        Assert.Equal(0, setup.ExitCode);
+        StandIn = ServiceProcess.StartStandIn(new Dictionary<string, string>
+        {
+            ["STANDIN_TLS_CERT"] = Path.Combine(TlsFolder, "server.crt"),
+            ["STANDIN_TLS_KEY"] = Path.Combine(TlsFolder, "server.key")
+        });
+    }
+
+    public static string TlsFolder => Path.Combine(ServiceProcess.RepoRoot, ".tls");
+
+    public ServiceProcess StandIn { get; }
 
     public object FoundryApiKeyConnection(string? apiKey = null) =>
         new { providerType = "AzureAiFoundry", authMode = "ApiKey", endpoint = StandIn.Url + "/", apiKey = apiKey ?? FoundryKey };

@@ -212,7 +212,9 @@ namespace AlvaVio.Shared.Ai
 
         private AiSignInResult Failed(Exception ex)
         {
-            var message = ex.Message;
+            // Azure.Identity wraps the sign-in service's answer (with its AADSTS code) in the inner
+            // exception, so both messages are read.
+            var message = ex.InnerException is null ? ex.Message : ex.Message + " " + ex.InnerException.Message;
 
             // Tenant not found or invalid: name the fix.
             if (message.Contains("AADSTS90002") || message.Contains("AADSTS900023"))
