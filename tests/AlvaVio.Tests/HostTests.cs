@@ -151,7 +151,7 @@ public class HostTests
         string fourth = (await BodiesAsync("/openai/deployments/gpt-chat")).Last(b => b.Contains("fourth-turn-h1"));
         Assert.DoesNotContain("third-turn-h1", fourth);
         await Task.Delay(500);
-        Assert.NotEmpty(await BodiesAsync("/host/exception"));
+        Assert.Contains(await BodiesAsync("/host/exception"), b => b.Contains("is an invalid start of a property name"));
 
         string historyUrl = "http://127.0.0.1:1/history-h1";
         await service.PostAsync("/api/agent/history/add-service-url", new { url = historyUrl });
