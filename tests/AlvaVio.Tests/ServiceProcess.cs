@@ -21,15 +21,15 @@ public sealed class ServiceProcess : IDisposable
     public HttpClient Client { get; }
     public string Home { get; }
 
-    public ServiceProcess(string project, string[] args, string healthPath, IDictionary<string, string>? environment, string? url, string? home = null)
+    private ServiceProcess(string project, string[] args, string healthPath, IDictionary<string, string>? environment, string? home = null)
     {
-        Url = url ?? $"http://127.0.0.1:{FreePort()}";
+        Url = $"http://127.0.0.1:{FreePort()}";
         Home = home ?? Directory.CreateTempSubdirectory("alvavio-home-").FullName;
         // The local application data folder must exist, else .NET answers "" for it and the
         // telemetry queue is written under the working folder.
         Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(project.EndsWith(".dll") ? project : BuiltDll(project));
+        start.ArgumentList.Add(BuiltDll(project));
         start.ArgumentList.Add(Url);
         foreach (string arg in args)
         {
@@ -54,11 +54,11 @@ public sealed class ServiceProcess : IDisposable
 
     /// <summary>Starts the HTTP service with the test API key.</summary>
     public static ServiceProcess StartService(IDictionary<string, string>? environment = null, string? home = null) =>
-        new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, null, home);
+        new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, home);
 
     /// <summary>Starts the stand-in of stubs/StandIn.</summary>
     public static ServiceProcess StartStandIn(IDictionary<string, string> environment) =>
-        new("stubs/StandIn/StandIn", new[] { "https://127.0.0.1:443" }, "/standin/requests", environment, null);
+        new("stubs/StandIn/StandIn", new[] { "https://127.0.0.1:443" }, "/standin/requests", environment);
 
     /// <summary>The telemetry queue file of a product under a local application data folder.</summary>
     public static string QueueFile(string localAppData, Guid product) =>
