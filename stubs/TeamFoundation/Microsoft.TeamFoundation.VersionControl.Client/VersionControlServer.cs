@@ -37,9 +37,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         /// <summary>The workspace of that name and owner, or null when there is none.</summary>
         public Workspace GetWorkspace(string workspaceName, string workspaceOwner)
         {
-            WorkspaceData data = ServerState.Load().Workspaces.FirstOrDefault(w =>
-                string.Equals(w.Name, workspaceName, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(w.Owner, workspaceOwner, StringComparison.OrdinalIgnoreCase));
+            WorkspaceData data = Workspace.Find(ServerState.Load(), workspaceName, workspaceOwner);
             return data == null ? null : new Workspace(data.Name, data.Owner);
         }
 
@@ -110,8 +108,10 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return changeset.Id;
         }
 
-        private WorkspaceData Data(ServerState state) =>
-            state.Workspaces.First(w => string.Equals(w.Name, Name, StringComparison.OrdinalIgnoreCase) && string.Equals(w.Owner, OwnerName, StringComparison.OrdinalIgnoreCase));
+        private WorkspaceData Data(ServerState state) => Find(state, Name, OwnerName);
+
+        internal static WorkspaceData Find(ServerState state, string name, string owner) =>
+            state.Workspaces.FirstOrDefault(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase) && string.Equals(w.Owner, owner, StringComparison.OrdinalIgnoreCase));
     }
 
     public class PendingChange
