@@ -1,5 +1,5 @@
 // Stand-in for the services that the AI service talks to and that cannot be had here (see
-// ChatRoutes.cs, HostRoutes.cs, EventRoutes.cs and AzureRoutes.cs). Started as:
+// ChatRoutes.cs, HostRoutes.cs, EventRoutes.cs, AzureRoutes.cs and AwsSsoRoutes.cs). Started as:
 //   dotnet run --project stubs/StandIn -- http://127.0.0.1:5100 [https://127.0.0.1:443]
 // The listen URLs are its arguments; an https URL serves the certificate of STANDIN_TLS_CERT and
 // STANDIN_TLS_KEY (PEM files, made by stubs/tls-setup.sh).
@@ -62,6 +62,7 @@ ChatRoutes.Map(app, data);
 HostRoutes.Map(app);
 EventRoutes.Map(app);
 AzureRoutes.Map(app, data);
+AwsSsoRoutes.Map(app, data);
 
 Console.WriteLine($"Stand-in listening on {url}");
 app.Run();

@@ -1,7 +1,7 @@
 // The stand-in's data (standin.json): the Foundry resource's API key and its deployments, each
 // with the protocol it speaks (openai, anthropic, or embedding, which answers no chat); the Entra
-// app registration it knows and the Azure subscriptions, resources and projects; and the bearer
-// tokens it has issued.
+// app registration it knows and the Azure subscriptions, resources and projects; the AWS SSO
+// start URL it serves and the account/role pairs it grants; and the bearer tokens it has issued.
 using System.Text.Json.Nodes;
 
 namespace StandIn;
@@ -19,6 +19,8 @@ public sealed class StandInData
         m_json["deployments"]!.AsArray().FirstOrDefault(d => (string?)d!["name"] == name)?.AsObject();
 
     public JsonObject Entra => m_json["entra"]!.AsObject();
+
+    public JsonObject AwsSso => m_json["awsSso"]!.AsObject();
 
     public IEnumerable<JsonObject> Subscriptions => m_json["subscriptions"]!.AsArray().Select(s => s!.AsObject());
 

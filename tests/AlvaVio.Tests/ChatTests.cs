@@ -88,6 +88,36 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task BedrockSignsInThroughAnSsoProfile()
+    {
+        string home = Directory.CreateTempSubdirectory("alvavio-home-").FullName;
+        Directory.CreateDirectory(Path.Combine(home, ".aws"));
+        File.WriteAllText(Path.Combine(home, ".aws", "config"),
+            "[profile ssodev]\nsso_session = corp\nsso_account_id = 111122223333\nsso_role_name = BedrockUser\nregion = us-east-1\n\n" +
+            "[profile ssodenied]\nsso_session = corp\nsso_account_id = 111122223333\nsso_role_name = AdminUser\nregion = us-east-1\n\n" +
+            "[sso-session corp]\nsso_start_url = https://corp.awsapps.example/start\nsso_region = us-east-1\nsso_registration_scopes = sso:account:access\n");
+        using ServiceProcess service = m_fixture.StartService(new Dictionary<string, string>
+        {
+            ["AWS_ENDPOINT_URL_SSO_OIDC"] = m_fixture.StandIn.Url,
+            ["AWS_ENDPOINT_URL_SSO"] = m_fixture.StandIn.Url
+        }, home);
+        string[] signIn = { "/client/register", "/device_authorization", "/token", "/federation/credentials" };
+        int before = (await m_fixture.StandIn.GetAsync("/standin/requests")).GetArrayLength();
+
+        await service.PostAsync("/api/agent/connection", new { providerType = "AwsBedrock", authMode = "AwsProfile", awsRegion = "us-east-1", awsProfileName = "ssodev" });
+        await service.PostAsync("/api/agent/register-llm", new { modelName = "anthropic.claude-v2", instructions = "Answer briefly." });
+        Assert.Equal("echo: signed in", (await service.AskAsync("signed in")).GetProperty("Response").GetString());
+        string?[] calls = (await m_fixture.StandIn.GetAsync("/standin/requests")).EnumerateArray().Skip(before)
+            .Select(r => r.GetProperty("path").GetString()).Where(p => signIn.Contains(p)).ToArray();
+        Assert.Equal(signIn, calls);
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(home, ".aws", "sso", "cache"), "*.json"));
+
+        await service.PostAsync("/api/agent/connection", new { providerType = "AwsBedrock", authMode = "AwsProfile", awsRegion = "us-east-1", awsProfileName = "ssodenied" });
+        JsonElement denied = await service.PostAsync("/api/agent/register-llm", new { modelName = "anthropic.claude-v2" }, HttpStatusCode.InternalServerError);
+        Assert.Contains("AWS SSO credentials for profile 'ssodenied' could not be obtained", denied.GetProperty("error").GetString());
+    }
+
+    [Fact]
     public async Task HostedProviderRefusesAndTheToolDisabledMessageIsShown()
     {
         using ServiceProcess service = m_fixture.StartService();
