@@ -19,7 +19,7 @@ public static class AwsSsoRoutes
 
         app.MapPost("/client/register", async (HttpContext context) =>
         {
-            JsonObject body = await ReadAsync(context);
+            JsonObject body = await ChatRoutes.ReadBodyAsync(context);
             if (string.IsNullOrEmpty((string?)body["clientName"]) || (string?)body["clientType"] != "public")
             {
                 return AwsError(context, 400, "InvalidClientMetadataException", "clientName is required and clientType must be public.");
@@ -41,7 +41,7 @@ public static class AwsSsoRoutes
 
         app.MapPost("/device_authorization", async (HttpContext context) =>
         {
-            JsonObject body = await ReadAsync(context);
+            JsonObject body = await ChatRoutes.ReadBodyAsync(context);
             if (!KnownClient(body))
             {
                 return AwsError(context, 401, "InvalidClientException", "The client is not registered.");
@@ -69,7 +69,7 @@ public static class AwsSsoRoutes
 
         app.MapPost("/token", async (HttpContext context) =>
         {
-            JsonObject body = await ReadAsync(context);
+            JsonObject body = await ChatRoutes.ReadBodyAsync(context);
             if (!KnownClient(body))
             {
                 return AwsError(context, 401, "InvalidClientException", "The client is not registered.");
@@ -128,9 +128,6 @@ public static class AwsSsoRoutes
             }
         }
     }
-
-    private static async Task<JsonObject> ReadAsync(HttpContext context) =>
-        JsonNode.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync())?.AsObject() ?? new JsonObject();
 
     private static string NewId() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
 

@@ -283,7 +283,7 @@ public static class ChatRoutes
         }
     }
 
-    private static async Task<JsonObject> ReadBodyAsync(HttpContext context)
+    internal static async Task<JsonObject> ReadBodyAsync(HttpContext context)
     {
         context.Request.Body.Position = 0;
         return (await JsonNode.ParseAsync(context.Request.Body))?.AsObject() ?? new JsonObject();
