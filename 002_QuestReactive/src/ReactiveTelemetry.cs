@@ -308,8 +308,8 @@ namespace Quest.Reactive
 			            {
 			                // The queue file is rewritten after each dequeue, so by the end of the
 			                // loop the file holds only what is still queued. A dequeued event then
-			                // lives only in eventList. Nothing below puts it back into the queue
-			                // or the file, whether the send succeeds or not.
+			                // lives only in eventList until the send fails, when it goes back to
+			                // the head of the queue and the file.
 			                SerializeTransmitQueue();
 			            }
 			            catch (Exception serialExp)
@@ -348,6 +348,11 @@ namespace Quest.Reactive
 				}
                 catch (Exception e){
                     log.Error(GetType().FullName + ".ServiceTheQueue send failed.", e);
+                    lock (_queueLock)
+                    {
+                        transmitQueue = new Queue<Event>(eventList.Concat(transmitQueue));
+                        SerializeTransmitQueue();
+                    }
                 }
 
 			}
@@ -395,9 +400,12 @@ namespace Quest.Reactive
                 if (transmitQueue.Count > 0 && queueFlushOnThreadStop)
                 {
                     // Each pass sends up to 20 events, so this drains the whole queue in batches.
-                    // It runs only when DeactivateTransmitQueue asked for a flush.
-                    while (transmitQueue.Count > 0)
+                    // It runs only when DeactivateTransmitQueue asked for a flush, and stops at a
+                    // failed send, which leaves the batch queued.
+                    int queued = int.MaxValue;
+                    while (transmitQueue.Count > 0 && transmitQueue.Count < queued)
                     {
+                        queued = transmitQueue.Count;
                         ServiceTheQueue();
                     }
                 }

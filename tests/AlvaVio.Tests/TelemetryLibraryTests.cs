@@ -99,6 +99,23 @@ public class TelemetryLibraryTests
     }
 
     [Fact]
+    public void BatchThatCannotBeSentStaysInTheQueueAndItsFile()
+    {
+        // Nothing answers this address, so every attempt of the flush fails.
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "QuestReactive.json"),
+            JsonSerializer.Serialize(new { EventsUrl = m_fixture.StandIn.Url + "/no-events" }));
+        Guid product = Guid.NewGuid();
+        ReactiveTelemetry telemetry = ReactiveTelemetry.Get(product);
+        telemetry.SetOptInState(true);
+        Config(telemetry, "kept 1");
+        Config(telemetry, "kept 2");
+        telemetry.ActivateTransmitQueue();
+        telemetry.DeactivateTransmitQueue(true, TimeSpan.FromSeconds(60));
+        Assert.Equal(2, telemetry.GetQueueCount());
+        Assert.Equal(new[] { "kept 1", "kept 2" }, QueueFile(product).Select(e => e.GetProperty("Value").GetString()));
+    }
+
+    [Fact]
     public async Task NewInstanceSendsWhatAnEarlierOneLeftInTheQueueFile()
     {
         Guid product = Guid.NewGuid();
