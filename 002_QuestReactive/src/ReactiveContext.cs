@@ -118,12 +118,13 @@ namespace Quest.Reactive
                 try
                 {
                     // If the file holds unparsable text the error is logged and the freshly
-                    // generated GUID is returned without being saved.
+                    // generated GUID is saved in its place.
                     newGuid = new Guid(File.ReadAllText(machineIDFilePath));
                 }
                 catch (Exception e)
                 {
                     Log.Get().Error(GetType().FullName + ".GetMachineId(...) Get machine id " + machineIDFilePath + " failed.", e);
+                    File.WriteAllText(machineIDFilePath, newGuid.ToString());
                 }
             }
             else
@@ -147,8 +148,8 @@ namespace Quest.Reactive
             var hklmKeyView = (Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
             try
             {
-                var idRegKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, hklmKeyView);
-                idRegKey = idRegKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+                using (var baseRegKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, hklmKeyView))
+                using (var idRegKey = baseRegKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                 if (idRegKey != null)
                 {
                     var uuId = idRegKey.GetValue("MachineGuid");

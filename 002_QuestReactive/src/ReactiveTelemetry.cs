@@ -125,15 +125,18 @@ namespace Quest.Reactive
         /// <returns>ReactiveTelemetry telemetry instance that can be used to send telemetry to Reactive.</returns>
         public static ReactiveTelemetry Get(Guid aProduct)
         {
-            // Pool lookup and insert are separate steps on a non-synchronised Hashtable. The pool
-            // holds one instance per product token, and each instance owns its own queue file and
-            // transmit thread.
-            if (!reactiveTelemetryPool.ContainsKey(aProduct))
+            // Pool lookup and insert happen under one lock on the pool. The pool holds one
+            // instance per product token, and each instance owns its own queue file and transmit
+            // thread.
+            lock (reactiveTelemetryPool)
             {
-                ReactiveTelemetry telem = new ReactiveTelemetry(aProduct);
-                reactiveTelemetryPool.Add(aProduct, telem);
+                if (!reactiveTelemetryPool.ContainsKey(aProduct))
+                {
+                    ReactiveTelemetry telem = new ReactiveTelemetry(aProduct);
+                    reactiveTelemetryPool.Add(aProduct, telem);
+                }
+                return (ReactiveTelemetry)reactiveTelemetryPool[aProduct];
             }
-            return (ReactiveTelemetry)reactiveTelemetryPool[aProduct];
         }
 
         IReactiveTelemetry IReactiveTelemetry.Get(Guid aProduct)
@@ -142,15 +145,19 @@ namespace Quest.Reactive
         }
         
         /// <summary>
-        /// Only the pool entry is removed. The transmit thread, the queue and the queue file are
-        /// left as they are. A later Get for the same token builds a new instance that reloads the
-        /// file.
+        /// The pool entry is removed and its transmit thread stopped without a flush. The queue
+        /// file is left as it is. A later Get for the same token builds a new instance that reloads
+        /// the file.
         /// </summary>
         public void Close(Guid aProduct)
         {
-            if (reactiveTelemetryPool.ContainsKey(aProduct))
+            lock (reactiveTelemetryPool)
             {
-                reactiveTelemetryPool.Remove(aProduct);
+                if (reactiveTelemetryPool.ContainsKey(aProduct))
+                {
+                    ((ReactiveTelemetry)reactiveTelemetryPool[aProduct]).DeactivateTransmitQueue(false);
+                    reactiveTelemetryPool.Remove(aProduct);
+                }
             }
         }
 
@@ -368,7 +375,7 @@ namespace Quest.Reactive
             {
                 // queueThreadStop is polled every 100 ms, so a stop request takes effect within
                 // about that time plus any send in progress.
-                while (!queueThreadStop)
+                while (!queueThreadStop && Thread.CurrentThread == queueTransmitThread)
                 {
                     // Count is read without the lock, so this is a hint. ServiceTheQueue checks
                     // again under the lock.
@@ -428,7 +435,7 @@ namespace Quest.Reactive
             lock (_queueLock)
             {
                 // drop events if we get too many events queue up
-                if (transmitQueue.Count > queueSizeLimit)
+                if (transmitQueue.Count >= queueSizeLimit)
                 {
                     if (log.DebugEnabled)
                     {
@@ -651,7 +658,7 @@ namespace Quest.Reactive
         public void InstallerEvent(Guid aSubProduct, string aVersion, string aTier, String eventText, String eventValue, Dictionary<String, String> aAdditionalValues)
         {
             // clone aAdditionalValues dictionary
-            var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
+            var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value?.Clone());
 
             // update key-value pairs 'values'
             values["ClientVersion"] = aVersion;
@@ -674,10 +681,10 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
             Guid tempToken = Guid.NewGuid();
             
-            // startTimeMap is a plain Dictionary, used with no lock. Each start token stays in it
+            // startTimeMap is a plain Dictionary, used under its own lock. Each start token stays in it
             // until a matching GetDuration call removes it, so tokens that are never ended stay
             // for the life of the instance.
-            startTimeMap[tempToken] = DateTime.UtcNow;
+            lock (startTimeMap) startTimeMap[tempToken] = DateTime.UtcNow;
             // InstallerEvent clones the values again and adds ClientVersion and Tier.
             this.InstallerEvent(aSubProduct, aVersion, aTier, "", "Start", values);
             return tempToken;
@@ -792,7 +799,7 @@ namespace Quest.Reactive
             values["Tier"] = aTier;
 
             Guid tempToken = Guid.NewGuid();
-            startTimeMap[tempToken] = DateTime.UtcNow;
+            lock (startTimeMap) startTimeMap[tempToken] = DateTime.UtcNow;
             
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.AppStart, "", "", values);
 
@@ -877,7 +884,7 @@ namespace Quest.Reactive
             values["Category"] = aFeatureCategory;
 
             Guid tempToken = Guid.NewGuid();
-            startTimeMap[tempToken] = DateTime.UtcNow;
+            lock (startTimeMap) startTimeMap[tempToken] = DateTime.UtcNow;
                         
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.Feature, aFeatureIdentifier, FeatureEventType.Enter.ToString(), values);
 
@@ -1491,9 +1498,9 @@ namespace Quest.Reactive
 
             // update key-value pairs 'values'
             values["ExceptionMessage"] = aException.Message;
-            // TargetSite is null for an exception that was created but never thrown. That case
-            // raises NullReferenceException here, out to the caller, before any event is built.
-            values["ExceptionTargetSite"] = aException.TargetSite.ToString();
+            // TargetSite is null for an exception that was created but never thrown; the event
+            // then carries a null target site.
+            values["ExceptionTargetSite"] = aException.TargetSite?.ToString();
             values["ExceptionStackTrace"] = aException.StackTrace;
             values["ClientVersion"] = aVersion;
             values["Tier"] = aTier;
@@ -1554,8 +1561,8 @@ namespace Quest.Reactive
                 }
 
                 // The thread is started only from Offline, so repeated calls do not start extra
-                // threads. Both flags are reset first, so a thread left over from a previous stop
-                // does not exit at once.
+                // threads. Both flags are reset first for the new thread. A thread left over from
+                // a previous stop leaves its loop, as it is no longer the transmit thread.
                 if (this.queueState == QueueState.Offline)
                 {
                     this.queueFlushOnThreadStop = false;
@@ -1607,7 +1614,8 @@ namespace Quest.Reactive
                     // Join waits at most timeOut. The state is set to Offline and the thread
                     // reference dropped even if the thread is still running. A later
                     // ActivateTransmitQueue can therefore start a second thread while the first is
-                    // finishing a send. The stop flag is reset to false at that point.
+                    // finishing a send; the first then leaves its loop, as it is no longer the
+                    // transmit thread.
                     this.queueTransmitThread.Join(timeOut);
                     this.queueTransmitThread = null;
 
@@ -1723,10 +1731,13 @@ namespace Quest.Reactive
             // is removed on first use, so only the first exit, stop, cancel, fail or success call
             // for a start token carries a real duration.
             TimeSpan span = TimeSpan.FromMilliseconds(0);
-            if (startTimeMap.ContainsKey(aToken))
+            lock (startTimeMap)
             {
-                span = DateTime.UtcNow - startTimeMap[aToken];
-                startTimeMap.Remove(aToken);
+                if (startTimeMap.ContainsKey(aToken))
+                {
+                    span = DateTime.UtcNow - startTimeMap[aToken];
+                    startTimeMap.Remove(aToken);
+                }
             }
 
             return span.TotalMilliseconds.ToStringWithStandardFormat();

@@ -63,8 +63,14 @@ namespace Quest.Reactive.Utils
             Dictionary<string, string> result = new Dictionary<string, string>();
             // OpenSubKey returns null for a missing key, so a machine without either key throws
             // NullReferenceException here.
-            string[] subK64 = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP").GetSubKeyNames();
-            string[] subK32 = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\.NETFramework").GetSubKeyNames();
+            string[] subK64;
+            string[] subK32;
+            using (var baseKey64 = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var ndpKey = baseKey64.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP"))
+                subK64 = ndpKey.GetSubKeyNames();
+            using (var baseKey32 = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (var netKey = baseKey32.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\.NETFramework"))
+                subK32 = netKey.GetSubKeyNames();
 
             List<string> dotNetList = new List<string>();
             List<string> dotNetListWow64 = new List<string>();
