@@ -31,7 +31,7 @@ try
 }
 catch (InvalidOperationException exception)
 {
-    // The exception must have been thrown: the event reads its target site and stack trace.
+    // Thrown, so that the event carries its target site and stack trace.
     telemetry.DotNetExceptionEvent(subProduct, DateTime.UtcNow, exception, version, tier, values);
 }
 Guid installer = telemetry.InstallerStartEvent(subProduct, version, tier, values);
