@@ -443,7 +443,7 @@ namespace TFSWorkItemLink
                         }
 
                         //parse work item ID's and linked description
-                        int[] witems = Array.ConvertAll(WorkItemIDs.Split(','), int.Parse);
+                        int[] witems = Array.ConvertAll(WorkItemIDs.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), int.Parse);
                         i = Math.Max(1, witems.Length);
                         //create work item checkin info array
                         Array WorkItemInfoArray = Array.CreateInstance(((Type)WorkItemCheckinInfoType), i);
@@ -486,7 +486,7 @@ namespace TFSWorkItemLink
                             try
                             { revision = (int)mi.Invoke(workspace, parms); }
                             catch (Exception e)
-                            { lastError = "Error checking in changeset with workitems in TFSWorkitemLink.dll : " + e.Message; return -1; }
+                            { lastError = "Error checking in changeset with workitems in TFSWorkitemLink.dll : " + (e.InnerException ?? e).Message; return -1; }
                         }
                         else
                         {
@@ -689,7 +689,7 @@ namespace TFSWorkItemLink
                 {
                     lastError += " : ";
                 }
-                lastError = lastError + "Failed to initialize Team Foundation Server URL in TFSWorkItemLink.dll : " + lastError;
+                lastError = lastError + "Failed to initialize Team Foundation Server URL in TFSWorkItemLink.dll";
                 return -1;
             }
         }
@@ -806,7 +806,7 @@ namespace TFSWorkItemLink
             }
             catch (Exception e)
             {
-                lastError = String.Format("Error linking Work Item Id: {0} to Changeset Id: {1} in TFSWorkitemLink.dll : " + e.Message, WorkItemID, ChangeSetID);
+                lastError = String.Format("Error linking Work Item Id: {0} to Changeset Id: {1} in TFSWorkitemLink.dll : {2}", WorkItemID, ChangeSetID, e.Message);
                 return -1;
             }
         }

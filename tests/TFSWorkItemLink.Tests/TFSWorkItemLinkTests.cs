@@ -105,8 +105,10 @@ namespace TFSWorkItemLink.Tests
             Assert.Contains(ServerState.ChangesetUri(8), state.WorkItems.Single(w => w.Id == 101).Links);
             Assert.Equal(new[] { "$/Ops/build.cmd" }, state.Workspaces.Single().PendingChanges);
 
-            Assert.Equal(9, link.CheckInRevisionWithWorkItems("$/Ops/build.cmd", "dev-ws", "CONTOSO\\dev", "Build", "201", "", ""));
-            Assert.Equal("Note=Checked in from Toad", ServerState.Load().Changesets.Single(c => c.Id == 9).Notes.Select(n => n.Name + "=" + n.Value).Single());
+            Assert.Equal(9, link.CheckInRevisionWithWorkItems("$/Ops/build.cmd", "dev-ws", "CONTOSO\\dev", "Build", "", "", ""));
+            ChangesetData withoutWorkItems = ServerState.Load().Changesets.Single(c => c.Id == 9);
+            Assert.Equal("Note=Checked in from Toad", withoutWorkItems.Notes.Select(n => n.Name + "=" + n.Value).Single());
+            Assert.Empty(withoutWorkItems.WorkItems);
 
             Assert.Equal(0, link.CheckInRevisionWithWorkItems("$/Ops/build.cmd", "dev-ws", "", "Nothing left", "201", "", ""));
             Assert.Equal(0, link.CheckInRevisionWithWorkItems("$/Ops/build.cmd", "no-such-workspace", "", "Nowhere", "201", "", ""));
