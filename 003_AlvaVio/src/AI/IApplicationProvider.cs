@@ -74,7 +74,7 @@ public class ApplicationProvider : IApplicationProvider
 
       task.Wait();
 
-      return Serializer.Deserialize<T>(task.Result.Content.ReadAsStringAsync().Result);
+      return Serializer.Deserialize<T>(task.Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
    }
 
    public void NotifyToolInvocation(string toolName, bool success, bool isMcp, string mcpUrl)

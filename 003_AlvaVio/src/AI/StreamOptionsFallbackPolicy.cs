@@ -10,7 +10,7 @@ namespace AlvaVio.Ai;
 
 /// <summary>
 /// Drops the "stream_options" property if a chat-completions endpoint rejects it with an
-/// HTTP 422. Remembered so the policy costs one extra round-trip at most, ever.
+/// HTTP 422. Remembered so that later requests leave it out before the first send.
 /// </summary>
 internal sealed class StreamOptionsFallbackPolicy : PipelinePolicy
 {
@@ -26,7 +26,8 @@ internal sealed class StreamOptionsFallbackPolicy : PipelinePolicy
       if (m_unsupported) TryRemoveStreamOptions(message);
       ProcessNext(message, pipeline, currentIndex);
       // Retry only when the body actually had stream_options; otherwise the 422 is returned as is.
-      if (!m_unsupported && IsStreamOptionsRejected(message) && TryRemoveStreamOptions(message))
+      // A request sent before another one set the flag still retries its own rejection.
+      if (IsStreamOptionsRejected(message) && TryRemoveStreamOptions(message))
       {
             m_unsupported = true;
             // Dispose the rejected response before resending on the same message.
@@ -39,7 +40,7 @@ internal sealed class StreamOptionsFallbackPolicy : PipelinePolicy
    {
       if (m_unsupported) TryRemoveStreamOptions(message);
       await ProcessNextAsync(message, pipeline, currentIndex);
-      if (!m_unsupported && IsStreamOptionsRejected(message) && TryRemoveStreamOptions(message))
+      if (IsStreamOptionsRejected(message) && TryRemoveStreamOptions(message))
       {
             m_unsupported = true;
             message.Response?.Dispose();

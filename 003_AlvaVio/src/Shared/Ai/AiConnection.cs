@@ -434,11 +434,13 @@ namespace AlvaVio.Shared.Ai
             CancellationToken cancellationToken = default)
         {
             var info = TryGetCachedModel(deploymentName);
+            bool listed = false;
             if (info == null && CanQueryProject)
             {
                 try
                 {
                     await ListModelsAsync(cancellationToken);
+                    listed = true;
                     info = TryGetCachedModel(deploymentName);
                 }
                 catch (System.ClientModel.ClientResultException e) when (e.Status == 403)
@@ -457,7 +459,7 @@ namespace AlvaVio.Shared.Ai
             // When the project could be listed and the name is neither listed nor callable, this
             // is reported as a wrong deployment name. Without project access, Unsupported is
             // returned to the caller instead.
-            if (info == null && protocol == ModelProtocol.Unsupported && CanQueryProject)
+            if (info == null && protocol == ModelProtocol.Unsupported && listed)
             {
                 throw new KeyNotFoundException(
                     $"Deployment '{deploymentName}' was not found in Foundry project '{ProjectEndpoint}'. Pick a deployment from the model list for this project.");

@@ -54,7 +54,7 @@ internal static class AwsSsoLogin
             throw new InvalidOperationException(
                 $"AWS SSO login for profile '{profileName}' was denied or cancelled in the browser.", denied );
         }
-        catch ( Amazon.SSOOIDC.AmazonSSOOIDCException ssooidc ) when ( ssooidc.InnerException is ExpiredTokenException ||
+        catch ( Amazon.SSOOIDC.AmazonSSOOIDCException ssooidc ) when ( ssooidc is ExpiredTokenException || ssooidc.InnerException is ExpiredTokenException ||
                                                                        ssooidc.Message.Contains( "expired", StringComparison.OrdinalIgnoreCase ) )
         {
             throw new InvalidOperationException(

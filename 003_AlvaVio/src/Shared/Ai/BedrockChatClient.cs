@@ -444,11 +444,15 @@ internal sealed class BedrockChatClient : IChatClient
         {
             return document.AsBool();
         }
-        // Integer is checked before double so whole numbers come back as int and not as a floating
-        // value.
+        // Integer is checked before double so whole numbers come back as int (or long, past the
+        // int range) and not as a floating value.
         if (document.IsInt())
         {
             return document.AsInt();
+        }
+        if (document.IsLong())
+        {
+            return document.AsLong();
         }
         if (document.IsDouble())
         {
