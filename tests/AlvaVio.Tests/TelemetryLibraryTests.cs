@@ -21,9 +21,12 @@ public class TelemetryLibraryTests
     public TelemetryLibraryTests(StandInFixture fixture)
     {
         m_fixture = fixture;
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "QuestReactive.json"),
-            JsonSerializer.Serialize(new { EventsUrl = fixture.StandIn.Url + "/events" }));
+        UseEventsUrl(fixture.StandIn.Url + "/events");
     }
+
+    /// <summary>The events address that instances made from here on read from QuestReactive.json.</summary>
+    private static void UseEventsUrl(string url) =>
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "QuestReactive.json"), JsonSerializer.Serialize(new { EventsUrl = url }));
 
     private static JsonElement[] QueueFile(Guid product) =>
         JsonDocument.Parse(File.ReadAllText(ServiceProcess.QueueFile(s_dataHome, product))).RootElement.EnumerateArray().Select(e => e.Clone()).ToArray();
@@ -102,8 +105,7 @@ public class TelemetryLibraryTests
     public void BatchThatCannotBeSentStaysInTheQueueAndItsFile()
     {
         // Nothing answers this address, so every attempt of the flush fails.
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "QuestReactive.json"),
-            JsonSerializer.Serialize(new { EventsUrl = m_fixture.StandIn.Url + "/no-events" }));
+        UseEventsUrl(m_fixture.StandIn.Url + "/no-events");
         Guid product = Guid.NewGuid();
         ReactiveTelemetry telemetry = ReactiveTelemetry.Get(product);
         telemetry.SetOptInState(true);
