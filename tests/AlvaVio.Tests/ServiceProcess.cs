@@ -54,7 +54,7 @@ public sealed class ServiceProcess : IDisposable
 
     /// <summary>Starts the HTTP service with the test API key.</summary>
     public static ServiceProcess StartService(IDictionary<string, string>? environment = null, string? home = null) =>
-        new("001_AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, home);
+        new("AlvaVioMainAi/AlvaVioMainAi", new[] { ApiKey }, "/api/agent/health", environment, home);
 
     /// <summary>Starts the stand-in of stubs/StandIn.</summary>
     public static ServiceProcess StartStandIn(IDictionary<string, string> environment) =>

@@ -11,7 +11,7 @@ public class ServiceTests
     public void WithoutApiKeyTheServiceRefusesToStart()
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
-        start.ArgumentList.Add(ServiceProcess.BuiltDll("001_AlvaVioMainAi/AlvaVioMainAi"));
+        start.ArgumentList.Add(ServiceProcess.BuiltDll("AlvaVioMainAi/AlvaVioMainAi"));
         start.ArgumentList.Add($"http://127.0.0.1:{ServiceProcess.FreePort()}");
         using Process process = Process.Start(start)!;
         string error = process.StandardError.ReadToEnd();

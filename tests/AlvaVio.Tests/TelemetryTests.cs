@@ -24,7 +24,7 @@ public class TelemetryTests
     public async Task ServiceReportsToolRegistrationsAndChatsAndFollowsUsageReporting()
     {
         // The library reads the events address from its configuration file beside the assembly.
-        string config = Path.Combine(Path.GetDirectoryName(ServiceProcess.BuiltDll("001_AlvaVioMainAi/AlvaVioMainAi"))!, "QuestReactive.json");
+        string config = Path.Combine(Path.GetDirectoryName(ServiceProcess.BuiltDll("AlvaVioMainAi/AlvaVioMainAi"))!, "QuestReactive.json");
         File.WriteAllText(config, EventsConfig);
         try
         {

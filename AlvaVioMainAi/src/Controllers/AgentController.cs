@@ -134,7 +134,7 @@ public class AgentController : ControllerBase
 
             return new EmptyResult();
         }
-        catch (Exception ex) when (Response.HasStarted)
+        catch (Exception) when (Response.HasStarted)
         {
             // Cannot change status code, just end the stream
             return new EmptyResult();

@@ -140,8 +140,7 @@ class AgentHandler
     {
         AIFunction func = AIFunctionFactory.Create((string content) =>
         {
-            string response = ApplicationProvider.CallApiFunc<string>(url, content);
-            return response;
+            return ApplicationProvider.CallApiFunc<string>(url, content);
         }, name, desc, null);
 
         // The wrapper is used only when a schema was supplied; otherwise the schema generated from
