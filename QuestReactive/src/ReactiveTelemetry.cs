@@ -236,7 +236,7 @@ namespace Quest.Reactive
                 ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
                 
                 HttpWebRequest webRequest = WebRequest.Create(restURI) as HttpWebRequest;
-                webRequest.UserAgent = "ReactiveTelemetry/" + "3.0.0.151";
+                webRequest.UserAgent = "ReactiveTelemetry/" + Version.Full;
                 webRequest.Method = "PUT";
                 // 300000 ms is a five-minute limit on the whole request.
                 webRequest.Timeout = 300000;
@@ -661,8 +661,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value?.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             SendEventEvent(aSubProduct, DateTime.UtcNow, EventType.Installer, eventText, eventValue, values);
         }
@@ -705,7 +705,7 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["Duration"] = GetDuration(aToken);
+            values[FeatureEventDictionaryKeys.FEATURE_DURATION_KEY] = GetDuration(aToken);
 
             // A page of "Welcome" becomes "Page: Welcome"; null or empty becomes "Page: Unknown".
             installerPage = String.IsNullOrEmpty(installerPage) ? "Page: Unknown" : "Page: " + installerPage;
@@ -727,8 +727,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
             values["ExceptionMessage"] = exceptionMessage;
             values["ExceptionDescription"] = exceptionDescription;
 
@@ -754,7 +754,7 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["Duration"] = GetDuration(aToken);
+            values[FeatureEventDictionaryKeys.FEATURE_DURATION_KEY] = GetDuration(aToken);
             values["ErrorCode"] = errorCode;
             values["ErrorMessage"] = errorMessage;
 
@@ -775,7 +775,7 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["Duration"] = GetDuration(aToken);
+            values[FeatureEventDictionaryKeys.FEATURE_DURATION_KEY] = GetDuration(aToken);
 
             this.InstallerEvent(aSubProduct, aVersion, aTier, "", "Success", values);
         }
@@ -795,8 +795,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             Guid tempToken = Guid.NewGuid();
             lock (startTimeMap) startTimeMap[tempToken] = DateTime.UtcNow;
@@ -822,7 +822,7 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["Duration"] = GetDuration(aToken);
+            values[FeatureEventDictionaryKeys.FEATURE_DURATION_KEY] = GetDuration(aToken);
 
             AppStopEvent(aSubProduct, aTimeStamp, aVersion, aTier, values);
         }
@@ -841,8 +841,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.AppStop, "", "", values);
         }
@@ -879,9 +879,9 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
-            values["Category"] = aFeatureCategory;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
+            values[FeatureEventDictionaryKeys.FEATURE_CATEGORY] = aFeatureCategory;
 
             Guid tempToken = Guid.NewGuid();
             lock (startTimeMap) startTimeMap[tempToken] = DateTime.UtcNow;
@@ -923,10 +923,10 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["Duration"] = GetDuration(aToken);
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
-            values["Category"] = aFeatureCategory;
+            values[FeatureEventDictionaryKeys.FEATURE_DURATION_KEY] = GetDuration(aToken);
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
+            values[FeatureEventDictionaryKeys.FEATURE_CATEGORY] = aFeatureCategory;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.Feature, aFeatureIdentifier, FeatureEventType.Exit.ToString(), values);
         }
@@ -965,11 +965,11 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update 'values'
-            values["FeatureOldItemValue"] = aFeatureChangedFromValue;
-            values["FeatureNewItemValue"] = aFeatureChangedToValue;
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
-            values["Category"] = aFeatureCategory;
+            values[FeatureEventDictionaryKeys.FEATURE_VALUE_CHANGED_FROM_KEY] = aFeatureChangedFromValue;
+            values[FeatureEventDictionaryKeys.FEATURE_VALUE_CHANGED_TO_KEY] = aFeatureChangedToValue;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
+            values[FeatureEventDictionaryKeys.FEATURE_CATEGORY] = aFeatureCategory;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.Feature, aFeatureIdentifier, FeatureEventType.Changed.ToString(), values);
         }
@@ -1006,9 +1006,9 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
-            values["Category"] = aFeatureCategory;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
+            values[FeatureEventDictionaryKeys.FEATURE_CATEGORY] = aFeatureCategory;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.Feature, aClickStreamDataItem, FeatureEventType.ClickStream.ToString(), values);
         }
@@ -1028,8 +1028,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.Feature, aFeatureCustomValue, FeatureEventType.Custom.ToString(), values);
         }
@@ -1066,9 +1066,9 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
-            values["Category"] = aFeatureCategory;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
+            values[FeatureEventDictionaryKeys.FEATURE_CATEGORY] = aFeatureCategory;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.Feature, aFeatureIdentifier, aFeatureSubType.ToString(), values);
         }
@@ -1089,8 +1089,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.Config, aConfigIdentifier, aConfigValue, values);
         }
@@ -1110,8 +1110,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             // Each collector sends its own event with the same timestamp and base values. Each one
             // catches its own failure, so one failing profile does not stop the ones after it.
@@ -1190,7 +1190,7 @@ namespace Quest.Reactive
                 {
                     // Fallback keys come from RuntimeInformation, so an OS event is still sent
                     // without the collector.
-                    values["OS.VersionCaption"] = RuntimeInformation.OSDescription.ToString();
+                    values["OS.VersionCaption"] = RuntimeInformation.OSDescription;
                     values["OS.Architecture"] = RuntimeInformation.OSArchitecture.ToString();
                 }
 
@@ -1410,13 +1410,13 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             // update values with target system id and name 
-            values["TargetSystemTypeName"] = aTargetSystemTypeName;
-            values["TargetSystemName"] = aTargetSystemName;
-            values["TargetSystemVersion"] = aTargetSystemVersion;
+            values[TargetSystemProfileEventDictionaryKeys.TARGET_SYSTEM_TYPE_NAME_KEY] = aTargetSystemTypeName;
+            values[TargetSystemProfileEventDictionaryKeys.TARGET_SYSTEM_NAME_KEY] = aTargetSystemName;
+            values[TargetSystemProfileEventDictionaryKeys.TARGET_SYSTEM_VERSION_KEY] = aTargetSystemVersion;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.TargetSystemProfile, "", "", values);
         }
@@ -1436,8 +1436,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             try
             {
@@ -1476,8 +1476,8 @@ namespace Quest.Reactive
             // update key-value pairs 'values'
             values["ExceptionMessage"] = aExceptionMessage;
             values["ExceptionDescription"] = aExceptionDescription;
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
             
             SendEventEvent(aSubProduct, aTimeStamp, EventType.Exception, "GenericException", "", values);
         }
@@ -1502,8 +1502,8 @@ namespace Quest.Reactive
             // then carries a null target site.
             values["ExceptionTargetSite"] = aException.TargetSite?.ToString();
             values["ExceptionStackTrace"] = aException.StackTrace;
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             SendEventEvent(aSubProduct, aTimeStamp, EventType.Exception, "DotNetException", "", values);
         }
@@ -1787,8 +1787,8 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
 
             this.SendEventEvent(aSubProduct, aTimeStamp, EventType.License, "", "", values);
         }
@@ -1800,22 +1800,22 @@ namespace Quest.Reactive
             var values = aAdditionalValues.ToDictionary(entry => entry.Key, entry => (String)entry.Value.Clone());
 
             // update key-value pairs 'values'
-            values["ClientVersion"] = aVersion;
-            values["Tier"] = aTier;
-            values["QuestKeyVersion"] = aLicenseProperties.Version;
+            values[EventDictionaryKeys.CLIENT_VERSION_KEY] = aVersion;
+            values[EventDictionaryKeys.TIER_KEY] = aTier;
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_VERSION_KEY] = aLicenseProperties.Version;
             // The "o" format gives a round-trip ISO 8601 string for Expiry.
-            values["QuestKeyExpiry"] = aLicenseProperties.Expiry.ToString("o");
-            values["QuestKeyDatedTrial"] = aLicenseProperties.DatedTrial.ToString();
-            values["QuestKeyTrialLimitOverride"] = aLicenseProperties.TrialLimitOverride.ToString();
-            values["QuestKeySysDateTrial"] = aLicenseProperties.SysDateTrial.ToString();
-            values["QuestKeyTerm"] = aLicenseProperties.Term.ToString();
-            values["QuestKeyEnterprise"] = aLicenseProperties.Enterprise.ToString();
-            values["QuestKeyTrialLimit"] = aLicenseProperties.TrialLimit.ToString();
-            values["QuestKeyFreeware"] = aLicenseProperties.Freeware.ToString();
-            values["QuestKeySite"] = aLicenseProperties.Site.ToString();
-            values["QuestKeyTrialLength"] = aLicenseProperties.SysDateTrialLength.ToString();
-            values["QuestKeyMagnitude"] = aLicenseProperties.Magnitude.ToString();
-            values["QuestKeyUOM"] = aLicenseProperties.UOM;
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_EXPIRY_KEY] = aLicenseProperties.Expiry.ToString("o");
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_DATEDTRIAL_KEY] = aLicenseProperties.DatedTrial.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_TRIAL_LIMIT_OVERRIDE_KEY] = aLicenseProperties.TrialLimitOverride.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_SYSDATE_TRIAL_KEY] = aLicenseProperties.SysDateTrial.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_TERM_KEY] = aLicenseProperties.Term.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_ENTERPRISE_KEY] = aLicenseProperties.Enterprise.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_TRIAL_LIMIT_KEY] = aLicenseProperties.TrialLimit.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_FREEWARE_KEY] = aLicenseProperties.Freeware.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_SITE_KEY] = aLicenseProperties.Site.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_SYSDATE_TRIAL_LENGTH_KEY] = aLicenseProperties.SysDateTrialLength.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_MAGNITUDE_KEY] = aLicenseProperties.Magnitude.ToString();
+            values[QuestKeyLicenseEventDictionaryKeys.QUESTKEY_LICENSE_UOM_KEY] = aLicenseProperties.UOM;
 
             // LicenseEvent clones again and sets ClientVersion and Tier to the same values.
             this.LicenseEvent(aSubProduct, aTimeStamp, aVersion, aTier, values);

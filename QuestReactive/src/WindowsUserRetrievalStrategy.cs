@@ -1,7 +1,3 @@
-using QSecurityIdentifier = System.Security.Principal.SecurityIdentifier;
-using QIdentityReference = System.Security.Principal.IdentityReference;
-using QWindowsIdentity = System.Security.Principal.WindowsIdentity;
-using QWellKnownSidType = System.Security.Principal.WellKnownSidType;
 using System.Linq;
 using System.Security.Principal;
 using System;
@@ -15,16 +11,15 @@ namespace Quest.Reactive
     {
         public string GetUser()
         {
-            var lUserSsidReference = QWindowsIdentity.GetCurrent().User as QIdentityReference;
-            return lUserSsidReference.Value;
+            return WindowsIdentity.GetCurrent().User.Value;
         }
 
         public bool IsWellKnown(string userSsid)
         {
-            var lUser = new QSecurityIdentifier(userSsid);
+            var lUser = new SecurityIdentifier(userSsid);
             // True if the SID matches any WellKnownSidType; throws if userSsid is not a valid SID
             // string.
-            return Enum.GetValues(typeof(QWellKnownSidType)).Cast<QWellKnownSidType>().Any(type => lUser.IsWellKnown(type));
+            return Enum.GetValues(typeof(WellKnownSidType)).Cast<WellKnownSidType>().Any(type => lUser.IsWellKnown(type));
         }
     }
 }

@@ -83,7 +83,7 @@ namespace Quest.Reactive.Utils
 
             foreach (NetworkInterface netInf in nicArr)
             {
-                result["NetworkAdapters_" + index.ToString() + ".Description"] = netInf.Description.ToString();
+                result["NetworkAdapters_" + index.ToString() + ".Description"] = netInf.Description;
                 result["NetworkAdapters_" + index.ToString() + ".NetworkInterfaceType"] = netInf.NetworkInterfaceType.ToString();
                 result["NetworkAdapters_" + index.ToString() + ".Speed"] = netInf.Speed.ToString();
 
