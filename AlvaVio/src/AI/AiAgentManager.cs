@@ -303,7 +303,7 @@ public class AiAgentManager
 				throw new AiAuthRequiredException("AI agent is not initialized. Sign in and register a model first.");
 			}
 
-			ReactiveTool.AddEntry("CHAT", "PROCESS_QUESTION");
+			ReactiveTool.AddEntry(TelemetryCategories.CHAT, TelemetryItems.PROCESS_QUESTION);
 			var response = await m_agent.RunAsync(request.Question, m_session, null, cancellationToken);
 			result.AssignResponse(response.Text, IsQuestHosted);
 		}
@@ -348,7 +348,7 @@ public class AiAgentManager
 			yield break;
 		}
 
-		ReactiveTool.AddEntry("CHAT", "PROCESS_QUESTION_STREAM");
+		ReactiveTool.AddEntry(TelemetryCategories.CHAT, TelemetryItems.PROCESS_QUESTION_STREAM);
 		var streaming = m_agent.RunStreamingAsync(request.Question, m_session, cancellationToken: cancellationToken);
 		Exception? middleEx = null;
 		// The enumerator is driven by hand because C# does not allow yield return inside a try
@@ -566,7 +566,7 @@ public class AiAgentManager
 		CancellationToken cancellationToken)
 	{
 		var functionName = context.Function.Name;
-		ReactiveTool.AddEntry("FUNCTION_CALL", functionName);
+		ReactiveTool.AddEntry(TelemetryCategories.FUNCTION_CALL, functionName);
 		// MCP tools are found by case-insensitive name, so a built-in tool named the same as a
 		// server tool is reported as that server's tool.
 		var mcpServer = m_mcpServerInfos.FirstOrDefault(s => s.Tools.Contains(functionName, StringComparer.OrdinalIgnoreCase));

@@ -70,8 +70,7 @@ public class CustomMcpHeaderHandler : DelegatingHandler
             // ends up with two values.
             request.Headers.Add(header.Key, header.Value);
       }
-      var response = await base.SendAsync(request, cancellationToken);
-      return response;
+      return await base.SendAsync(request, cancellationToken);
     
    }
 }

@@ -14,7 +14,6 @@ using Microsoft.Extensions.AI;
 using OpenAI;
 using OpenAI.Chat;
 using AlvaVio.Ai;
-using InvalidOperationException = System.InvalidOperationException;
 
 namespace AlvaVio.Shared.Ai;
 

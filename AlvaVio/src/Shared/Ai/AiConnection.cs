@@ -151,8 +151,8 @@ namespace AlvaVio.Shared.Ai
                 // Without a project endpoint, only ARM listing (subscriptions, resources,
                 // projects) is possible, so the silent check asks for the management scope.
                 var scope = string.IsNullOrWhiteSpace(Configuration.Endpoint)
-                    ? "https://management.azure.com/.default"
-                    : "https://cognitiveservices.azure.com/.default";
+                    ? FoundryResourceExplorer.ManagementScope
+                    : FoundryEndpoint.CognitiveServicesScope;
                 var context = new TokenRequestContext(new[] { scope });
                 var credential = GetCredential();
                 try

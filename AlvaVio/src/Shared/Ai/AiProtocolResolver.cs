@@ -152,7 +152,7 @@ internal static class AiProtocolResolver
         if (credential != null)
         {
             var token = await credential.GetTokenAsync(
-                new Azure.Core.TokenRequestContext(new[] { "https://cognitiveservices.azure.com/.default" }), cancellationToken);
+                new Azure.Core.TokenRequestContext(new[] { FoundryEndpoint.CognitiveServicesScope }), cancellationToken);
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token.Token);
         }
         else
@@ -202,7 +202,7 @@ internal static class AiProtocolResolver
         if (credential != null)
         {
             var token = await credential.GetTokenAsync(
-                new Azure.Core.TokenRequestContext(new[] { "https://cognitiveservices.azure.com/.default" }), cancellationToken);
+                new Azure.Core.TokenRequestContext(new[] { FoundryEndpoint.CognitiveServicesScope }), cancellationToken);
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token.Token);
         }
         else

@@ -629,7 +629,7 @@ internal sealed class AnthropicFoundryChatClient : IChatClient
       if (m_credential is not null)
       {
          // A token is requested for the Cognitive Services scope on every request built.
-         AccessToken token = await m_credential.GetTokenAsync(new TokenRequestContext(["https://cognitiveservices.azure.com/.default"]), cancellationToken);
+         AccessToken token = await m_credential.GetTokenAsync(new TokenRequestContext([FoundryEndpoint.CognitiveServicesScope]), cancellationToken);
          request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Token);
       }
       else if (!string.IsNullOrEmpty(m_apiKey))

@@ -54,7 +54,7 @@ public static class ReactiveTool
 		s_telemetry?.ConfigEvent(
 			s_subProduct,
 			DateTime.UtcNow,
-			"TOOL_REGISTRATION",
+			TelemetryCategories.TOOL_REGISTRATION,
 			toolName,
 			s_productVersion,
 			s_tier,
