@@ -211,7 +211,7 @@ namespace TFSWorkItemLink
             {
                 // An empty name replaces lastError rather than appending to it.
                 lastError = "Assembly name not set";
-                return assembly = null;
+                return null;
             }
             return assembly;
         }
@@ -390,8 +390,8 @@ namespace TFSWorkItemLink
                 }
                 object workspace = vcs2.GetWorkspace(WorkSpaceName, un);
                 object checkinNote = null;
-                dynamic checkinpopupobj = workspace;
-                if (checkinpopupobj != null)
+                dynamic dynamicWorkspace = workspace;
+                if (dynamicWorkspace != null)
                 {
                     //get File array
                     String[] fn = FileNames.Split(',');
@@ -405,7 +405,7 @@ namespace TFSWorkItemLink
                     dynamic wiAV = System.Enum.Parse(wiA, "Associate");
 
 
-                    dynamic pc = checkinpopupobj.GetPendingChanges(fn, desiredCV, false);
+                    dynamic pc = dynamicWorkspace.GetPendingChanges(fn, desiredCV, false);
 
                     // When no pending changes match, nothing is checked in and revision stays 0.
                     if (pc != null && pc.Length > 0)
@@ -419,7 +419,7 @@ namespace TFSWorkItemLink
                         // One slot is made per comma-separated pair, so "A=1,B=2" gives two slots.
                         i = Math.Max(1, dp.Length);
                         //create checkin notes array
-                        Array checkinNoteArray = Array.CreateInstance(((Type)CheckInNoteFieldValueType), i);
+                        Array checkinNoteArray = Array.CreateInstance(CheckInNoteFieldValueType, i);
                         if (dp.Length > 0)
                         {
                             i = 0;
@@ -446,7 +446,7 @@ namespace TFSWorkItemLink
                         int[] witems = Array.ConvertAll(WorkItemIDs.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), int.Parse);
                         i = Math.Max(1, witems.Length);
                         //create work item checkin info array
-                        Array WorkItemInfoArray = Array.CreateInstance(((Type)WorkItemCheckinInfoType), i);
+                        Array WorkItemInfoArray = Array.CreateInstance(WorkItemCheckinInfoType, i);
                         dynamic wiso = workItemStore;
                         i = 0;
                         foreach (int wi in witems)
@@ -468,7 +468,7 @@ namespace TFSWorkItemLink
                         // This one-element array is built only so its runtime type, an array of
                         // PendingChange, can select the CheckIn overload below; the array itself
                         // is never passed.
-                        dynamic pca = Array.CreateInstance(((Type)PendingChangesType), 1);
+                        dynamic pca = Array.CreateInstance(PendingChangesType, 1);
 
                         // The overload must match exactly: a PendingChange array, author, comment,
                         // CheckinNote, a WorkItemCheckinInfo array, and PolicyOverrideInfo. If
